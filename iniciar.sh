@@ -1,7 +1,7 @@
 #!/bin/bash
-# Starts the launcher against the stand-ins: builds it, lays out the stand-in site (stubs/site.sh),
-# serves it on 127.0.0.1 and runs the launcher under Mono in its test mode (QW_LAUNCHER_PASTA).
-# Use: ./iniciar.sh [BUILD [LAUNCHERBUILD]]   or   ./iniciar.sh --uninstall (the installed launcher)
+# Inicia o launcher contra os stand-ins: compila, monta o site (stubs/site.sh), serve em 127.0.0.1
+# e roda o launcher no Mono, no modo de teste dele (QW_LAUNCHER_PASTA).
+# Uso: ./iniciar.sh [BUILD [LAUNCHERBUILD]]   ou   ./iniciar.sh --uninstall (o launcher instalado)
 set -e
 raiz=$(cd "$(dirname "$0")" && pwd)
 porta=${PORTA:-8765}; site=${SITE:-/tmp/qw-site}

@@ -17,7 +17,7 @@ namespace QuestWorldLauncher
         private readonly TextBox novidades = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = SystemColors.Window };
         private readonly Label status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Text = "Lendo as novidades..." };
         private readonly ProgressBar barra = new ProgressBar { Dock = DockStyle.Bottom, Height = 18 };
-        private readonly Button botao = new Button { Dock = DockStyle.Right, Width = 140, Enabled = false };
+        private readonly Button botao = new Button { Dock = DockStyle.Right, Width = 140 };
         private readonly CancellationTokenSource cancelar = new CancellationTokenSource();
         private Manifesto m;
 

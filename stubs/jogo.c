@@ -1,6 +1,6 @@
-/* Stand-in for the game QuestWorldRPG.exe (a Unity program that can't be had here): a native
-   program, so that Instalacao.JogoAberto finds it by name and path under Mono. It writes a line
-   to jogo-aberto.txt in its working folder, stays open about a minute, then exits. */
+/* Stand-in do jogo QuestWorldRPG.exe (um programa Unity que nao se tem aqui): nativo, para que
+   Instalacao.JogoAberto o ache pelo nome e pelo caminho no Mono. Escreve uma linha em
+   jogo-aberto.txt na pasta de trabalho, fica aberto cerca de um minuto e sai. */
 #include <stdio.h>
 #include <time.h>
 #include <unistd.h>

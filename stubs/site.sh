@@ -1,9 +1,9 @@
 #!/bin/bash
-# Stand-in for the game's web site: lays out SITE/downloads/ with launcher.json (every key that
-# Atualizador.LerManifesto reads), the game zip that it names by a relative link (the stand-in game
-# from jogo.c inside a subfolder, with an item that is not on Instalacao's allowed list) and a copy
-# of the launcher. A LAUNCHERBUILD above the code's own makes that copy a build with that number.
-# Use: stubs/site.sh SITE [BUILD [LAUNCHERBUILD]]; python3 -m http.server serves SITE.
+# Stand-in do site do jogo: monta SITE/downloads/ com o launcher.json (toda chave que
+# Atualizador.LerManifesto le), o zip do jogo que ele aponta por link relativo (o jogo de jogo.c
+# numa subpasta, com um item fora da lista de permitidos da Instalacao) e uma copia do launcher.
+# Um LAUNCHERBUILD diferente do codigo compila essa copia com esse numero.
+# Uso: stubs/site.sh SITE [BUILD [LAUNCHERBUILD]]; o python3 -m http.server serve SITE.
 set -e
 site=$1; build=${2:-1}
 aqui=$(cd "$(dirname "$0")" && pwd); raiz=$(dirname "$aqui")
