@@ -103,6 +103,16 @@ namespace QuestWorldLauncher
             return new Progress<double>(p => barra.Value = (int)(p * 100));
         }
 
+        // Baixa o zip do manifesto para a pasta do jogo, instala fora da thread da janela e apaga o zip.
+        internal static async Task BaixarEInstalar(Manifesto m, IProgress<double> progresso, IProgress<string> passos, CancellationToken cancelar)
+        {
+            string zip = Path.Combine(Instalacao.Pasta, "_download.zip");
+            await Atualizador.Baixar(m.UrlZip, zip, m.Sha256, progresso, cancelar);
+            await Task.Run(() => Atualizador.InstalarJogo(zip, m, passos));
+            Instalacao.Apagar(zip);
+            PermitirExecucao(Instalacao.CaminhoJogo);
+        }
+
         // No Windows nao ha bit de execucao; no Mono o zip extraido chega sem ele e o jogo nao abriria.
         private static void PermitirExecucao(string exe)
         {
@@ -129,13 +139,8 @@ namespace QuestWorldLauncher
                 }
                 else
                 {
-                    string zip = Path.Combine(Instalacao.Pasta, "_download.zip");
                     status.Text = "Baixando a versão " + m.Versao + "...";
-                    await Atualizador.Baixar(m.UrlZip, zip, m.Sha256, Progresso(), cancelar.Token);
-                    var passos = new Progress<string>(t => status.Text = t);
-                    await Task.Run(() => Atualizador.InstalarJogo(zip, m, passos));
-                    PermitirExecucao(Instalacao.CaminhoJogo);
-                    Instalacao.Apagar(zip);
+                    await BaixarEInstalar(m, Progresso(), new Progress<string>(t => status.Text = t), cancelar.Token);
                     status.Text = "Versão " + m.Versao + " instalada.";
                 }
             }

@@ -69,13 +69,10 @@ namespace QuestWorldLauncher.Tests
                 return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(arquivo))).Replace("-", "").ToLowerInvariant();
         }
 
-        // Download e instalacao, na ordem em que a janela os chama.
-        public static async Task Instalar(Manifesto m)
+        // O botao Instalar/Atualizar da janela.
+        public static Task Instalar(Manifesto m)
         {
-            string zip = Path.Combine(Instalacao.Pasta, "_download.zip");
-            await Atualizador.Baixar(m.UrlZip, zip, m.Sha256, null, CancellationToken.None);
-            Atualizador.InstalarJogo(zip, m, new Progress<string>());
-            Instalacao.Apagar(zip);
+            return JanelaPrincipal.BaixarEInstalar(m, null, new Progress<string>(), CancellationToken.None);
         }
 
         public static string[] Conteudo()
