@@ -46,15 +46,15 @@ namespace QuestWorldLauncher.Tests
         // launcher.json que aponta o zip e o launcher novo por links relativos; le como a janela le.
         public static Task<Manifesto> Publicar(int build, bool comExe = true, string sha = null, string shaLauncher = null)
         {
-            string jogo = Path.Combine(Raiz, "zip", "QuestWorldRPG");
-            if (Directory.Exists(Path.Combine(Raiz, "zip"))) Directory.Delete(Path.Combine(Raiz, "zip"), true);
+            string pasta = Path.Combine(Raiz, "zip"), jogo = Path.Combine(pasta, "QuestWorldRPG");
+            if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
             Directory.CreateDirectory(Path.Combine(jogo, "QuestWorldRPG_Data"));
             if (comExe) File.WriteAllText(Path.Combine(jogo, Instalacao.ExeJogo), "jogo " + build);
             File.WriteAllText(Path.Combine(jogo, "QuestWorldRPG_Data", "dados.txt"), "build=" + build);
             File.WriteAllText(Path.Combine(jogo, "LEIAME.txt"), "fora da lista");
             string zip = Path.Combine(Downloads, "jogo-" + build + ".zip");
             File.Delete(zip);
-            ZipFile.CreateFromDirectory(Path.Combine(Raiz, "zip"), zip);
+            ZipFile.CreateFromDirectory(pasta, zip);
 
             File.WriteAllText(Path.Combine(Downloads, "launcher.json"), "{\"build\": " + build + ", \"version\": \"1." + build + "\", " +
                 "\"notes\": \"Notas\", \"notice\": \"Aviso\", \"url\": \"downloads/jogo-" + build + ".zip\", \"sha256\": \"" + (sha ?? Sha(zip)) + "\", " +
