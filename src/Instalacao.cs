@@ -155,11 +155,14 @@ namespace QuestWorldLauncher
         public static bool JogoAberto()
         {
             string nome = Path.GetFileNameWithoutExtension(ExeJogo);
-            return Process.GetProcessesByName(nome).Any(p =>
+            Process[] processos = Process.GetProcessesByName(nome);
+            bool aberto = processos.Any(p =>
             {
                 try { return string.Equals(p.MainModule?.FileName, CaminhoJogo, StringComparison.OrdinalIgnoreCase); }
                 catch { return true; }   // sem direito de ler o caminho (processo de outro usuario): assume aberto -- e o lado seguro para o botao.
             });
+            foreach (Process p in processos) p.Dispose();
+            return aberto;
         }
 
         public static void AbrirJogo()
