@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-
 namespace QuestWorldLauncher
 {
     internal static class Proprio
