@@ -144,7 +144,7 @@ namespace QuestWorldLauncher
             {
                 if (resposta != null) resposta.EnsureSuccessStatusCode();
                 long total = endereco.IsFile ? new FileInfo(endereco.LocalPath).Length : (resposta.Content.Headers.ContentLength ?? -1);
-                using (Stream origem = endereco.IsFile ? (Stream)File.OpenRead(endereco.LocalPath) : await resposta.Content.ReadAsStreamAsync())
+                using (Stream origem = endereco.IsFile ? File.OpenRead(endereco.LocalPath) : await resposta.Content.ReadAsStreamAsync())
                 using (var arquivo = new FileStream(destino, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 {
                     byte[] buffer = new byte[81920];
